@@ -351,7 +351,6 @@ class UndbServer
         {
             System.Console.WriteLine("Errore in HandleCreateTableAsync: " + ex.Message);
             HandleException(response, ex);
-            SendJsonResponse(response, new { success = false, message = "Errore interno del server." }, 500);
         }
     }
 
@@ -442,7 +441,6 @@ class UndbServer
         {
             HandleException(response, ex);
             System.Console.WriteLine("Errore in HandleInsertAsync: " + ex.Message);
-            SendJsonResponse(response, new { success = false, message = "Errore interno del server." }, 500);
         }
     }
 
@@ -543,7 +541,6 @@ class UndbServer
         {
             HandleException(response, ex);
             System.Console.WriteLine("Errore in HandleUpdateAsync: " + ex.Message);
-            SendJsonResponse(response, new { success = false, message = "Errore interno del server." }, 500);
         }
     }
 
