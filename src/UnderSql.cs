@@ -530,6 +530,7 @@ class UndbServer
                             _indexes[indexKey].Add(oldValue, new List<int>());
                         }
                         _indexes[indexKey][oldValue].Add(recordId - 1);
+                        record[columnName] = prop.Value.ToString();
                     }
                 }
             }
@@ -559,6 +560,29 @@ class UndbServer
         JArray table = JArray.Parse(File.ReadAllText(filePath));
 
         table.RemoveAll(record => MatchesWhereClause(record, whereClause));
+
+        // Ricostruisce gli indici 'unique' della tabella con le posizioni delle righe rimaste
+        foreach (string indexKey in _indexes.Keys.Where(k => k.StartsWith($"{tableName}.")).ToList())
+        {
+            string columnName = indexKey.Substring(tableName.Length + 1);
+            if (_columnTypes[tableName][columnName] != "unique")
+            {
+                continue;
+            }
+            _indexes[indexKey] = new Dictionary<object, List<int>>();
+            for (int i = 0; i < table.Count; i++)
+            {
+                string value = table[i][columnName]?.ToString();
+                if (value != null)
+                {
+                    if (!_indexes[indexKey].ContainsKey(value))
+                    {
+                        _indexes[indexKey].Add(value, new List<int>());
+                    }
+                    _indexes[indexKey][value].Add(i);
+                }
+            }
+        }
 
         File.WriteAllText(filePath, table.ToString(Formatting.Indented));
 
