@@ -136,6 +136,7 @@ class UndbServer
                 users.Add(newUser);
             }
             _autoincrementIndexes.Add("undb_system", 0);
+            _columnTypes.Add("undb_system", new Dictionary<string, string> { ["id"] = "autoincrement", ["username"] = "unique", ["password"] = "string" });
 
             File.WriteAllText(systemTablePath, users.ToString(Formatting.Indented));
             return true;
@@ -432,6 +433,7 @@ class UndbServer
             if (tableName == "undb_system" && data.ContainsKey("password"))
             {
                 data["password"] = HashPassword(data["password"].ToString());
+                _users[data["username"].ToString()] = data["password"].ToString();
             }
 
             File.WriteAllText(filePath, table.ToString(Formatting.Indented));
