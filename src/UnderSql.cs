@@ -21,6 +21,7 @@ class UndbServer
     private Dictionary<string, int> _autoincrementIndexes = new Dictionary<string, int>();
     private Dictionary<string, Dictionary<object, List<int>>> _indexes = new Dictionary<string, Dictionary<object, List<int>>>(); // Per colonne 'unique'
     private Dictionary<string, Dictionary<string, string>> _columnTypes = new Dictionary<string, Dictionary<string, string>>(); // Nome tabella -> Nome colonna -> Tipo
+    private byte[] _jwtKey = RandomNumberGenerator.GetBytes(32); // Chiave di firma dei token, nuova a ogni avvio
 
     public UndbServer()
     {
@@ -72,6 +73,48 @@ class UndbServer
                 }
             }
         }
+
+    // Tipi di colonna della tabella; dopo un riavvio si rileggono da data/<tabella>.schema, e contatore e indici 'unique' dalle righe
+    private Dictionary<string, string> GetColumnTypes(string tableName)
+    {
+        if (!_columnTypes.ContainsKey(tableName))
+        {
+            Dictionary<string, string> columnTypes = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(DataDirectory, $"{tableName}.schema")));
+            JArray table = JArray.Parse(File.ReadAllText(Path.Combine(DataDirectory, $"{tableName}.undb")));
+            foreach (var column in columnTypes)
+            {
+                if (column.Value == "autoincrement")
+                {
+                    _autoincrementIndexes[tableName] = table.Max(r => (int?)r[column.Key]) ?? 0;
+                }
+                else if (column.Value == "unique")
+                {
+                    IndexColumn(tableName, column.Key, table);
+                }
+            }
+            _columnTypes[tableName] = columnTypes;
+        }
+        return _columnTypes[tableName];
+    }
+
+    // Ricostruisce l'indice 'unique' della colonna con le posizioni delle righe
+    private void IndexColumn(string tableName, string columnName, JArray table)
+    {
+        string indexKey = $"{tableName}.{columnName}";
+        _indexes[indexKey] = new Dictionary<object, List<int>>();
+        for (int i = 0; i < table.Count; i++)
+        {
+            string value = table[i][columnName]?.ToString();
+            if (value != null)
+            {
+                if (!_indexes[indexKey].ContainsKey(value))
+                {
+                    _indexes[indexKey].Add(value, new List<int>());
+                }
+                _indexes[indexKey][value].Add(i);
+            }
+        }
+    }
 
     public async Task RunAsync()
     {
@@ -136,7 +179,7 @@ class UndbServer
                 users.Add(newUser);
             }
             _autoincrementIndexes.Add("undb_system", 0);
-            _columnTypes.Add("undb_system", new Dictionary<string, string> { ["id"] = "autoincrement", ["username"] = "unique", ["password"] = "string" });
+            File.WriteAllText(Path.Combine(DataDirectory, "undb_system.schema"), JsonConvert.SerializeObject(new Dictionary<string, string> { ["id"] = "autoincrement", ["username"] = "unique", ["password"] = "string" }));
 
             File.WriteAllText(systemTablePath, users.ToString(Formatting.Indented));
             return true;
@@ -167,6 +210,12 @@ class UndbServer
         HttpListenerResponse response = context.Response;
         string action = request.QueryString["action"];
         string tableName = request.QueryString["table"];
+
+        if (tableName != null && tableName != Path.GetFileName(tableName))
+        {
+            SendJsonResponse(response, new { success = false, message = "Nome tabella non valido." }, 400);
+            return;
+        }
 
         try {
         switch (action)
@@ -263,7 +312,7 @@ class UndbServer
     private string GenerateJwtToken(string username)
     {
         var tokenHandler = new JwtSecurityTokenHandler();
-        var key = Encoding.ASCII.GetBytes("PLACEHOLDER_JWT_SIGNING_KEY_32_BYTES_MIN"); // Sostituisci con la tua chiave segreta
+        var key = _jwtKey;
 
         var tokenDescriptor = new SecurityTokenDescriptor
         {
@@ -315,14 +364,6 @@ class UndbServer
                 columnTypes[columnName] = columnType;
             }
 
-            _columnTypes[tableName] = columnTypes;
-
-            await File.WriteAllTextAsync(filePath, "[]");
-            if (columns.Contains("id") || columnTypes.ContainsValue("autoincrement"))
-            {
-                _autoincrementIndexes.Add(tableName, 0);
-            }
-
             // Gestione degli indici durante la creazione della tabella
             string[] indexes = request.QueryString["indexes"]?.Split(',') ?? new string[0];
             if (indexes.Length > 0)
@@ -344,6 +385,15 @@ class UndbServer
                         return;
                     }
                 }
+            }
+
+            _columnTypes[tableName] = columnTypes;
+
+            await File.WriteAllTextAsync(filePath, "[]");
+            await File.WriteAllTextAsync(Path.Combine(DataDirectory, $"{tableName}.schema"), JsonConvert.SerializeObject(columnTypes));
+            if (columns.Contains("id") || columnTypes.ContainsValue("autoincrement"))
+            {
+                _autoincrementIndexes.Add(tableName, 0);
             }
 
             SendJsonResponse(response, new { success = true }, 200);
@@ -371,7 +421,13 @@ class UndbServer
             string body = await new StreamReader(request.InputStream).ReadToEndAsync();
 
             JObject data = JObject.Parse(body);
-            Dictionary<string, string> columnTypes = _columnTypes[tableName];
+            Dictionary<string, string> columnTypes = GetColumnTypes(tableName);
+
+            // Anche una colonna autoincrement non mandata viene numerata
+            foreach (string columnName in columnTypes.Keys.Where(c => columnTypes[c] == "autoincrement" && !data.ContainsKey(c)))
+            {
+                data.AddFirst(new JProperty(columnName, 0));
+            }
 
             // Assegna l'ID autoincrementale
             foreach (var prop in data.Properties())
@@ -441,6 +497,7 @@ class UndbServer
         }
         catch (Exception ex)
         {
+            _columnTypes.Remove(request.QueryString["table"]); // al prossimo uso tipi, contatore e indici si rileggono dal file
             HandleException(response, ex);
             System.Console.WriteLine("Errore in HandleInsertAsync: " + ex.Message);
         }
@@ -469,17 +526,19 @@ class UndbServer
             string body = await new StreamReader(request.InputStream).ReadToEndAsync();
             JObject updatedData = JObject.Parse(body);
 
-            Dictionary<string, string> columnTypes = _columnTypes[tableName];
+            Dictionary<string, string> columnTypes = GetColumnTypes(tableName);
 
             JArray table = JArray.Parse(File.ReadAllText(filePath));
 
-            if (recordId > table.Count)
+            // La riga con quell'id; in una tabella senza colonna id, quella in quella posizione (la prima è 1)
+            int position = columnTypes.ContainsKey("id") ? table.ToList().FindIndex(r => r["id"]?.ToString() == recordId.ToString()) : recordId - 1;
+            if (position < 0 || position >= table.Count)
             {
                 SendJsonResponse(response, new { success = false, message = "Record non trovato" }, 404);
                 return;
             }
 
-            JObject record = (JObject)table[recordId - 1];
+            JObject record = (JObject)table[position];
 
             foreach (var prop in updatedData.Properties())
             {
@@ -506,7 +565,7 @@ class UndbServer
                     {
                         string indexKey = $"{tableName}.{columnName}";
                         string value = prop.Value.ToString();
-                        if (_indexes.ContainsKey(indexKey) && _indexes[indexKey].ContainsKey(value) && _indexes[indexKey][value][0] != recordId - 1)
+                        if (_indexes.ContainsKey(indexKey) && _indexes[indexKey].ContainsKey(value) && _indexes[indexKey][value][0] != position)
                         {
                             SendJsonResponse(response, new { success = false, message = $"Valore duplicato per la colonna '{columnName}'" }, 400);
                             return;
@@ -522,7 +581,7 @@ class UndbServer
                         string indexKey = $"{tableName}.{columnName}";
                         string oldValue = prop.Value.ToString();
                         string newValue = record[columnName].ToString();
-                        _indexes[indexKey][newValue].Remove(recordId - 1);
+                        _indexes[indexKey][newValue].Remove(position);
                         if (_indexes[indexKey][newValue].Count == 0)
                         {
                             _indexes[indexKey].Remove(newValue);
@@ -531,17 +590,28 @@ class UndbServer
                         {
                             _indexes[indexKey].Add(oldValue, new List<int>());
                         }
-                        _indexes[indexKey][oldValue].Add(recordId - 1);
+                        _indexes[indexKey][oldValue].Add(position);
                         record[columnName] = prop.Value.ToString();
                     }
                 }
             }
 
+            if (tableName == "undb_system" && updatedData.ContainsKey("password"))
+            {
+                record["password"] = HashPassword(record["password"].ToString());
+            }
+
             File.WriteAllText(filePath, table.ToString(Formatting.Indented));
+            if (tableName == "undb_system")
+            {
+                _users.Clear();
+                LoadUsersFromDatabase();
+            }
             SendJsonResponse(response, new { success = true }, statusCode: 200);
         }
         catch (Exception ex)
         {
+            _columnTypes.Remove(request.QueryString["table"]); // al prossimo uso tipi, contatore e indici si rileggono dal file
             HandleException(response, ex);
             System.Console.WriteLine("Errore in HandleUpdateAsync: " + ex.Message);
         }
@@ -564,29 +634,17 @@ class UndbServer
         table.RemoveAll(record => MatchesWhereClause(record, whereClause));
 
         // Ricostruisce gli indici 'unique' della tabella con le posizioni delle righe rimaste
-        foreach (string indexKey in _indexes.Keys.Where(k => k.StartsWith($"{tableName}.")).ToList())
+        foreach (var column in GetColumnTypes(tableName).Where(c => c.Value == "unique"))
         {
-            string columnName = indexKey.Substring(tableName.Length + 1);
-            if (_columnTypes[tableName][columnName] != "unique")
-            {
-                continue;
-            }
-            _indexes[indexKey] = new Dictionary<object, List<int>>();
-            for (int i = 0; i < table.Count; i++)
-            {
-                string value = table[i][columnName]?.ToString();
-                if (value != null)
-                {
-                    if (!_indexes[indexKey].ContainsKey(value))
-                    {
-                        _indexes[indexKey].Add(value, new List<int>());
-                    }
-                    _indexes[indexKey][value].Add(i);
-                }
-            }
+            IndexColumn(tableName, column.Key, table);
         }
 
         File.WriteAllText(filePath, table.ToString(Formatting.Indented));
+        if (tableName == "undb_system")
+        {
+            _users.Clear();
+            LoadUsersFromDatabase();
+        }
 
         SendJsonResponse(response, new { success = true }, 200);
     }
@@ -661,7 +719,7 @@ class UndbServer
 
         string token = authHeader.Substring("Bearer ".Length).Trim();
         var tokenHandler = new JwtSecurityTokenHandler();
-        var key = Encoding.ASCII.GetBytes("PLACEHOLDER_JWT_SIGNING_KEY_32_BYTES_MIN"); // Sostituisci con la tua chiave segreta
+        var key = _jwtKey;
 
         var validationParameters = new TokenValidationParameters
         {

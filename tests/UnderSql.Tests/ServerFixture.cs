@@ -12,11 +12,25 @@ using Newtonsoft.Json.Linq;
 public class ServerFixture : IDisposable
 {
     private readonly HttpClient _client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:6630/") };
-    private readonly Process _process;
+    private Process _process;
     private readonly string _folder = Directory.CreateTempSubdirectory("undersql").FullName;
     public string Token;
 
     public ServerFixture()
+    {
+        Start();
+    }
+
+    // Ferma il server e lo riavvia sulla stessa cartella, con un token nuovo
+    public void Restart()
+    {
+        _process.Kill(true);
+        _process.WaitForExit();
+        Token = null;
+        Start();
+    }
+
+    private void Start()
     {
         ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder, RedirectStandardOutput = true };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnderSql.dll"));

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -45,6 +46,9 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=create&table=created&columns=id:autoincrement,name")).Item1);
         Assert.Equal(HttpStatusCode.Conflict, (await _server.Send("action=create&table=created&columns=id:autoincrement,name")).Item1);
         Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=create&table=badtype&columns=id:float")).Item1);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=create&table=indexed&columns=id:autoincrement,name:unique&indexes=missing")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=create&table=indexed&columns=id:autoincrement,name:unique&indexes=name")).Item1);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=create&table=../outside&columns=name")).Item1);
     }
 
     [Fact]
@@ -52,7 +56,7 @@ public class ServerTests : IClassFixture<ServerFixture>
     {
         Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=create&table=typed&columns=id:autoincrement,age:int,active:boolean,name:unique")).Item1);
         Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=typed", "{\"id\":0,\"age\":\"30\",\"active\":\"true\",\"name\":\"Ann\"}")).Item1);
-        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=typed", "{\"id\":0,\"age\":\"31\",\"active\":\"false\",\"name\":\"Bob\"}")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=typed", "{\"age\":\"31\",\"active\":\"false\",\"name\":\"Bob\"}")).Item1);
         JArray rows = await Select("table=typed");
         Assert.Equal(1, rows[0]["id"].Value<int>());
         Assert.Equal(2, rows[1]["id"].Value<int>());
@@ -73,6 +77,7 @@ public class ServerTests : IClassFixture<ServerFixture>
         JArray rows = await Select("table=selected&columns=name&where=id=2");
         Assert.Single(rows);
         Assert.Equal("{\"name\":\"Bob\"}", rows[0].ToString(Newtonsoft.Json.Formatting.None));
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=select&table=../selected")).Item1);
     }
 
     [Fact]
@@ -84,6 +89,9 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.Equal(20, rows[0]["age"].Value<int>());
         Assert.Equal(42, rows[1]["age"].Value<int>());
         Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=update&table=updated&id=0", "{\"age\":1}")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=delete&table=updated&where=name=Ann")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=update&table=updated&id=2", "{\"age\":\"43\"}")).Item1);
+        Assert.Equal(43, (await Select("table=updated&where=id=2"))[0]["age"].Value<int>());
     }
 
     [Fact]
@@ -103,16 +111,20 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=delete&table=deleted&where=name=Ann")).Item1);
         JArray rows = await Select("table=deleted");
         Assert.Equal(new[] { "Bob", "Cy" }, new[] { rows[0]["name"].ToString(), rows[1]["name"].ToString() });
-        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=update&table=deleted&id=1", "{\"name\":\"Bob\"}")).Item1);
-        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=update&table=deleted&id=1", "{\"name\":\"Cy\"}")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=update&table=deleted&id=2", "{\"name\":\"Bob\"}")).Item1);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=update&table=deleted&id=2", "{\"name\":\"Cy\"}")).Item1);
         Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=deleted", "{\"id\":0,\"name\":\"Ann\"}")).Item1);
     }
 
     [Fact]
     public async Task AFailedRequestAnswers500AndTheServerGoesOn()
     {
-        await CreateNames("failed");
-        Assert.Equal(HttpStatusCode.InternalServerError, (await _server.Send("action=insert&table=failed", "{\"id\":0,\"age\":\"abc\"}")).Item1);
+        await CreateNames("failed", "Ann");
+        Assert.Equal(HttpStatusCode.InternalServerError, (await _server.Send("action=insert&table=failed", "{\"id\":0,\"name\":\"Bob\",\"age\":\"abc\"}")).Item1);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await _server.Send("action=update&table=failed&id=1", "{\"name\":\"Cy\",\"age\":\"abc\"}")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=failed", "{\"name\":\"Bob\"}")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=failed", "{\"name\":\"Cy\"}")).Item1);
+        Assert.Equal(new[] { 1, 2, 3 }, (await Select("table=failed")).Select(r => r["id"].Value<int>()));
         Assert.Equal(HttpStatusCode.NotFound, (await _server.Send("action=unknown")).Item1);
     }
 
@@ -122,5 +134,27 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=undb_system", "{\"id\":0,\"username\":\"bob\",\"password\":\"pw\"}")).Item1);
         Assert.NotNull(await _server.Login("bob", "pw"));
         Assert.NotEqual("pw", (await Select("table=undb_system&where=username=bob"))[0]["password"].ToString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=insert&table=undb_system", "{\"username\":\"admin\",\"password\":\"pw\"}")).Item1);
+        int id = (await Select("table=undb_system&where=username=bob"))[0]["id"].Value<int>();
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send($"action=update&table=undb_system&id={id}", "{\"password\":\"pw2\"}")).Item1);
+        Assert.Null(await _server.Login("bob", "pw"));
+        Assert.NotNull(await _server.Login("bob", "pw2"));
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=delete&table=undb_system&where=username=bob")).Item1);
+        Assert.Null(await _server.Login("bob", "pw2"));
+    }
+
+    [Fact]
+    public async Task TablesKeepTypesCountersAndUniqueValuesAfterARestart()
+    {
+        await CreateNames("restarted", "Ann");
+        _server.Restart();
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=restarted", "{\"name\":\"Bob\",\"age\":\"21\"}")).Item1);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.Send("action=insert&table=restarted", "{\"name\":\"Ann\"}")).Item1);
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=update&table=restarted&id=1", "{\"name\":\"Anna\"}")).Item1);
+        JArray rows = await Select("table=restarted");
+        Assert.Equal("Anna", rows[0]["name"].ToString());
+        Assert.Equal(2, rows[1]["id"].Value<int>());
+        Assert.Equal(21, rows[1]["age"].Value<int>());
+        Assert.Equal(HttpStatusCode.OK, (await _server.Send("action=insert&table=undb_system", "{\"username\":\"carl\",\"password\":\"pw\"}")).Item1);
     }
 }
