@@ -579,18 +579,18 @@ class UndbServer
                     if (columnTypes.ContainsKey(columnName) && columnTypes[columnName] == "unique")
                     {
                         string indexKey = $"{tableName}.{columnName}";
-                        string oldValue = prop.Value.ToString();
-                        string newValue = record[columnName].ToString();
-                        _indexes[indexKey][newValue].Remove(position);
-                        if (_indexes[indexKey][newValue].Count == 0)
+                        string newValue = prop.Value.ToString();
+                        string oldValue = record[columnName].ToString();
+                        _indexes[indexKey][oldValue].Remove(position);
+                        if (_indexes[indexKey][oldValue].Count == 0)
                         {
-                            _indexes[indexKey].Remove(newValue);
+                            _indexes[indexKey].Remove(oldValue);
                         }
-                        if (!_indexes[indexKey].ContainsKey(oldValue))
+                        if (!_indexes[indexKey].ContainsKey(newValue))
                         {
-                            _indexes[indexKey].Add(oldValue, new List<int>());
+                            _indexes[indexKey].Add(newValue, new List<int>());
                         }
-                        _indexes[indexKey][oldValue].Add(position);
+                        _indexes[indexKey][newValue].Add(position);
                         record[columnName] = prop.Value.ToString();
                     }
                 }
