@@ -39,8 +39,7 @@ class UndbServer
         {
             if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
             {
-                var haddr = ip;
-                myIP = string.Format("http://{0}:{1}", haddr, port);
+                myIP = string.Format("http://{0}:{1}", ip, port);
                 _Log(1, "Network IP : " + myIP);
                 listener.Prefixes.Add(myIP + "/");
                 listener.Start();
@@ -312,7 +311,6 @@ class UndbServer
     private string GenerateJwtToken(string username)
     {
         var tokenHandler = new JwtSecurityTokenHandler();
-        var key = _jwtKey;
 
         var tokenDescriptor = new SecurityTokenDescriptor
         {
@@ -320,7 +318,7 @@ class UndbServer
             Issuer = "UnderDB",
             Audience = "UNDSQL",
             Expires = DateTime.UtcNow.AddHours(1),
-            SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(key), SecurityAlgorithms.HmacSha256Signature)
+            SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(_jwtKey), SecurityAlgorithms.HmacSha256Signature)
         };
 
         var token = tokenHandler.CreateToken(tokenDescriptor);
@@ -710,7 +708,7 @@ class UndbServer
 
     private bool IsAuthenticated(HttpListenerRequest request)
     {
-        System.Console.WriteLine($"verifica del token.");
+        System.Console.WriteLine("verifica del token.");
         string authHeader = request.Headers["Authorization"];
         if (string.IsNullOrEmpty(authHeader) || !authHeader.StartsWith("Bearer "))
         {
@@ -719,12 +717,11 @@ class UndbServer
 
         string token = authHeader.Substring("Bearer ".Length).Trim();
         var tokenHandler = new JwtSecurityTokenHandler();
-        var key = _jwtKey;
 
         var validationParameters = new TokenValidationParameters
         {
             ValidateIssuerSigningKey = true,
-            IssuerSigningKey = new SymmetricSecurityKey(key),
+            IssuerSigningKey = new SymmetricSecurityKey(_jwtKey),
             ValidateIssuer = true,
             ValidIssuer = "UnderDB",
             ValidateAudience = true,
@@ -735,7 +732,7 @@ class UndbServer
 
         try
         {
-            tokenHandler.ValidateToken(token, validationParameters, out var validatedToken);
+            tokenHandler.ValidateToken(token, validationParameters, out _);
             return true;
         }
         catch (SecurityTokenException)
