@@ -64,6 +64,7 @@ class UndbServer
             {
                 JArray users = JArray.Parse(File.ReadAllText(systemTablePath));
 
+                _users.Clear(); // Un utente tolto dal file non resta in memoria
                 foreach (JObject user in users)
                 {
                     string username = user["username"].Value<string>();
@@ -602,7 +603,6 @@ class UndbServer
             File.WriteAllText(filePath, table.ToString(Formatting.Indented));
             if (tableName == "undb_system")
             {
-                _users.Clear();
                 LoadUsersFromDatabase();
             }
             SendJsonResponse(response, new { success = true }, statusCode: 200);
@@ -640,7 +640,6 @@ class UndbServer
         File.WriteAllText(filePath, table.ToString(Formatting.Indented));
         if (tableName == "undb_system")
         {
-            _users.Clear();
             LoadUsersFromDatabase();
         }
 
